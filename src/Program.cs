@@ -196,7 +196,7 @@ namespace ImgEng
                             }
                             else if(exifValue.DataType==ImageMagick.ExifDataType.Long)
                             {
-                                long[] values = (long[])exifValue.GetValue();
+                                uint[] values = (uint[])exifValue.GetValue();
                                 for (int j = 0; j < values.Length; j++)
                                 {
                                     if(j>0)
@@ -380,9 +380,9 @@ namespace ImgEng
                         // Tiles the overlay from the top-left corner in steps of its own size.
                         // Tiles at the right and bottom edges are cut off by the frame bounds. An
                         // overlay with zero width or height would never advance this loop.
-                        for(int iW=0; iW<crItem.Width;iW+=addCurr.Width)
+                        for(int iW=0; iW<crItem.Width;iW+=(int)addCurr.Width)
                         {
-                            for(int jH=0; jH<crItem.Height;jH+=addCurr.Height)
+                            for(int jH=0; jH<crItem.Height;jH+=(int)addCurr.Height)
                             {
                                 crItem.Composite(addCurr, iW, jH, ImageMagick.CompositeOperator.SrcOver);
                             }
@@ -582,7 +582,7 @@ namespace ImgEng
                     {
                         h = int.Parse(height);
                     }
-                    ImageMagick.MagickGeometry geom = new ImageMagick.MagickGeometry(w, h);
+                    ImageMagick.MagickGeometry geom = new ImageMagick.MagickGeometry((uint)w, (uint)h);
                     // Aspect is ignored, so the given width and height are applied exactly. Frames
                     // are resized in place before the single write below.
                     geom.IgnoreAspectRatio = true;
@@ -656,8 +656,8 @@ namespace ImgEng
                 try
                 {
                     ImageMagick.MagickImage tempCaptionImg = new ImageMagick.MagickImage(@"caption:" + label, settings);
-                    captionWidth = tempCaptionImg.Width;
-                    captionHeight = tempCaptionImg.Height;
+                    captionWidth = (int)tempCaptionImg.Width;
+                    captionHeight = (int)tempCaptionImg.Height;
                 }
                 catch (ImageMagick.MagickException ex)
                 {
@@ -702,8 +702,8 @@ namespace ImgEng
                     TextGravity = gravity,
                     BackgroundColor = ImageMagick.MagickColors.Transparent,
                     Depth = 32,
-                    Height = captionHeight != 0 ? captionHeight : crItem.Height,
-                    Width = captionWidth != 0 ? captionWidth : crItem.Width,
+                    Height = captionHeight != 0 ? (uint)captionHeight : crItem.Height,
+                    Width = captionWidth != 0 ? (uint)captionWidth : crItem.Width,
                 };
                 try
                 {
@@ -746,7 +746,7 @@ namespace ImgEng
             ImageMagick.MagickImage imgPtr;
             try
             {
-                imgPtr = new ImageMagick.MagickImage(new ImageMagick.MagickColor(colorHtml), w, h);
+                imgPtr = new ImageMagick.MagickImage(new ImageMagick.MagickColor(colorHtml), (uint)w, (uint)h);
             }
             catch (ImageMagick.MagickException ex)
             {
@@ -884,7 +884,7 @@ namespace ImgEng
             {
                 imgPtr = new ImageMagick.MagickImage(src);
                 // Quality takes effect only when dst is written, and only for formats that use it.
-                imgPtr.Quality = quality;
+                imgPtr.Quality = (uint)quality;
             }
             catch (ImageMagick.MagickException ex)
             {
@@ -923,7 +923,7 @@ namespace ImgEng
                 imgPtr = new ImageMagick.MagickImage(src);
                 // The crop region starts at xPos and yPos and has the given size; it is clipped to
                 // the image. Non-numeric sizes are caught here as OperationException.
-                ImageMagick.MagickGeometry geom=new ImageMagick.MagickGeometry(x,y,w,h);
+                ImageMagick.MagickGeometry geom=new ImageMagick.MagickGeometry(x,y,(uint)w,(uint)h);
                 geom.IgnoreAspectRatio=true;
                 imgPtr.Crop(geom);
             }
