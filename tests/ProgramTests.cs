@@ -23,7 +23,11 @@ public class ProgramTests : IDisposable
 
     private IniData Ini() => new FileIniDataParser().ReadFile(P("x.ini"), Encoding.Unicode);
 
-    private static IMagickColor<byte> Pixel(MagickImage image, int x, int y) => image.GetPixels().GetPixel(x, y).ToColor();
+    private static IMagickColor<byte> Pixel(MagickImage image, int x, int y)
+    {
+        using var pixels = image.GetPixels();
+        return pixels.GetPixel(x, y).ToColor();
+    }
 
     private static void AssertRgb(IMagickColor<byte> color, byte r, byte g, byte b) => Assert.Equal((r, g, b), (color.R, color.G, color.B));
 
@@ -142,7 +146,8 @@ public class ProgramTests : IDisposable
             "--fontFamily", "DejaVu-Sans", "--fontSize", "30", "--color", "#FF0000", "--chow", "5"));
 
         using var image = new MagickImage(P("t.png"));
-        var redRows = Enumerable.Range(0, 100).Where(y => Enumerable.Range(0, 200).Any(x => Pixel(image, x, y) is { R: > 200, B: < 60 })).ToList();
+        using var pixels = image.GetPixels();
+        var redRows = Enumerable.Range(0, 100).Where(y => Enumerable.Range(0, 200).Any(x => pixels.GetPixel(x, y).ToColor() is { R: > 200, B: < 60 })).ToList();
         Assert.NotEmpty(redRows);
         Assert.True(redRows.Last() - redRows.First() > 40, "the two lines should span more than one line's height");
         AssertRgb(Pixel(image, 0, 0), 0, 0, 255);
