@@ -294,7 +294,6 @@ namespace ImgEng
                 try
                 {
                     ImageMagick.MagickImage addCurr = (ImageMagick.MagickImage)addImgCol[0];
-                    bool first = true;
                     int n = 0;
                     foreach (ImageMagick.IMagickImage<byte> crItem in srcImgCol)
                     {
@@ -313,7 +312,7 @@ namespace ImgEng
 
                         addAfterResize.Resize(geom);
 
-                        if (first && imgAddTransparency > 0)
+                        if (imgAddTransparency > 0)
                         {
                             addAfterResize.Alpha(ImageMagick.AlphaOption.Set);
                             // Maps a 0..100 transparency percent to an alpha divisor, e.g. 50
@@ -322,7 +321,6 @@ namespace ImgEng
                             // expected to pass 1..99.
                             double araTransp = 100.0 / (100 - imgAddTransparency);
                             addAfterResize.Evaluate(ImageMagick.Channels.Alpha, ImageMagick.EvaluateOperator.Divide, araTransp);
-                            first = false;
 
                             crItem.Composite(addAfterResize, 0, 0, ImageMagick.CompositeOperator.SrcOver);
                         }
@@ -335,12 +333,10 @@ namespace ImgEng
                         ++n;
                         // Overlay frames are paired with source frames by index. When the overlay
                         // collection is shorter, its last frame is reused for every remaining
-                        // source frame; first is reset only when a new overlay frame is taken, so
-                        // each overlay gets the alpha division once.
+                        // source frame; each frame's fresh copy gets the alpha division.
                         if (addImgCol.Count > n)
                         {
                             addCurr = (ImageMagick.MagickImage)addImgCol[n];
-                            first = true;
                         }
                     }
 

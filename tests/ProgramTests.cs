@@ -120,6 +120,13 @@ public class ProgramTests : IDisposable
             Assert.InRange(right.B, 120, 135);
         }
 
+        // A two-frame source: the single overlay is made transparent on every frame, not just the first.
+        using (var frames = new MagickImageCollection { new MagickImage(MagickColors.Blue, 200, 100), new MagickImage(MagickColors.Blue, 200, 100) })
+            frames.Write(P("bg.tif"));
+        Assert.Equal(0, Run("--cmd", "combine", "--src", P("bg.tif"), "--addImg", P("ov.png"), "--dst", P("stretch.tif"), "--chow", "10", "--transp", "50"));
+        using (var frames = new MagickImageCollection(P("stretch.tif")))
+            Assert.All(frames, frame => Assert.InRange(Pixel((MagickImage)frame, 30, 95).B, 120, 135));
+
         Assert.Equal(0, Run(Combine("11", "tile.png")));
         using (var image = new MagickImage(P("tile.png")))
         {
