@@ -187,11 +187,11 @@ namespace ImgEng
                             {
                                 // Byte arrays are decoded as UTF-16 and cut at the first null
                                 // char, so any padding after the text is dropped.
-                                string sss = Encoding.Unicode.GetString((byte[])exifValue.GetValue());
-                                for (int i = 0; i < sss.Length; i++)
+                                string decodedText = Encoding.Unicode.GetString((byte[])exifValue.GetValue());
+                                for (int i = 0; i < decodedText.Length; i++)
                                 {
-                                    if(sss[i]==0) break;
-                                    strVal += sss[i].ToString();
+                                    if(decodedText[i]==0) break;
+                                    strVal += decodedText[i].ToString();
                                 }
                             }
                             else if(exifValue.DataType==ImageMagick.ExifDataType.Long)
@@ -319,8 +319,8 @@ namespace ImgEng
                             // gives 100/50 = 2, so alpha is halved, and 75 gives 4. A value of 100
                             // divides by zero in double math and yields infinity, so callers are
                             // expected to pass 1..99.
-                            double araTransp = 100.0 / (100 - imgAddTransparency);
-                            addAfterResize.Evaluate(ImageMagick.Channels.Alpha, ImageMagick.EvaluateOperator.Divide, araTransp);
+                            double alphaDivisor = 100.0 / (100 - imgAddTransparency);
+                            addAfterResize.Evaluate(ImageMagick.Channels.Alpha, ImageMagick.EvaluateOperator.Divide, alphaDivisor);
 
                             crItem.Composite(addAfterResize, 0, 0, ImageMagick.CompositeOperator.SrcOver);
                         }
@@ -368,8 +368,8 @@ namespace ImgEng
                         if (first && imgAddTransparency > 0)
                         {
                             addCurr.Alpha(ImageMagick.AlphaOption.Set);
-                            double araTransp = 100.0 / (100 - imgAddTransparency);
-                            addCurr.Evaluate(ImageMagick.Channels.Alpha, ImageMagick.EvaluateOperator.Divide, araTransp);
+                            double alphaDivisor = 100.0 / (100 - imgAddTransparency);
+                            addCurr.Evaluate(ImageMagick.Channels.Alpha, ImageMagick.EvaluateOperator.Divide, alphaDivisor);
                             first = false;
                         }
 
@@ -422,8 +422,8 @@ namespace ImgEng
                         if (first && imgAddTransparency > 0)
                         {
                             addCurr.Alpha(ImageMagick.AlphaOption.Set);
-                            double araTransp = 100.0 / (100 - imgAddTransparency);
-                            addCurr.Evaluate(ImageMagick.Channels.Alpha, ImageMagick.EvaluateOperator.Divide, araTransp);
+                            double alphaDivisor = 100.0 / (100 - imgAddTransparency);
+                            addCurr.Evaluate(ImageMagick.Channels.Alpha, ImageMagick.EvaluateOperator.Divide, alphaDivisor);
                             first = false;
                             ommitAlphaToggle = true;
                         }
@@ -630,7 +630,7 @@ namespace ImgEng
             // an argument value.
             text = text.Replace("<ent__>", "\n");
 
-            ImageMagick.MagickImageCollection captionHrink = new ImageMagick.MagickImageCollection();
+            ImageMagick.MagickImageCollection captionImages = new ImageMagick.MagickImageCollection();
             ImageMagick.MagickImage addCaptionImg = null;
             // For fill modes the caption is first rendered once with no size limit to measure its
             // natural size; the tile or stretch source then has that size and not the background
@@ -704,7 +704,7 @@ namespace ImgEng
                 try
                 {
                     addCaptionImg = new ImageMagick.MagickImage(@"caption:" + text, settings);
-                    captionHrink.Add(addCaptionImg);
+                    captionImages.Add(addCaptionImg);
                 }
                 catch (ImageMagick.MagickException ex)
                 {
@@ -723,7 +723,7 @@ namespace ImgEng
                 // alpha-preserving branch; with 0 the caption's transparent background would be
                 // dropped by Alpha Off and Copy. A value of 1 divides alpha by about 1.01, which
                 // leaves the text almost fully opaque.
-                return Program.CombineImages(bgImages, captionHrink, dst, combineHow, (transparency != 0) ? transparency : 1, dataExchangeFile);
+                return Program.CombineImages(bgImages, captionImages, dst, combineHow, (transparency != 0) ? transparency : 1, dataExchangeFile);
             }
             catch (ImageMagick.MagickException ex)
             {
