@@ -172,7 +172,6 @@ namespace ImgEng
                 ImageMagick.IExifProfile profile = image.GetExifProfile();
                 if (profile != null)
                 {
-                    int n = 0;
                     foreach(var exifValue in profile.Values)
                     {
                         String strVal = "";
@@ -228,7 +227,6 @@ namespace ImgEng
 
                         if(exifValue.Tag!=null&&strVal!="")
                             WriteResult(dataExchangeFile, "exif", exifValue.Tag.ToString(), (strVal!=null?strVal:""));
-                        ++n;
                     }
                 }
                 // Width and height are written after the EXIF tags, so they are present only when
@@ -305,7 +303,7 @@ namespace ImgEng
                         ImageMagick.MagickGeometry geom = new ImageMagick.MagickGeometry();
                         // Stretch ignores aspect so the overlay fills the frame exactly, for
                         // example 100x50 becomes 640x480. A height of 0 keeps the aspect instead.
-                        geom.IgnoreAspectRatio = (crItem.Height == 0 ? false : true);
+                        geom.IgnoreAspectRatio = crItem.Height != 0;
 
                         geom.Width = crItem.Width;
                         geom.Height = crItem.Height;
@@ -615,8 +613,8 @@ namespace ImgEng
 
         private static Errors ImageWriteText(string src, string dst, string text, string fontFamily, int fontSize, ImageMagick.FontWeight fontWeight, string fontColor, CombineHow combineHow, int transparency, string dataExchangeFile)
         {
-            int captionWidth = 0;
-            int captionHeight = 0;
+            uint captionWidth = 0;
+            uint captionHeight = 0;
             ImageMagick.Gravity gravity;
 
             // Gravity has no fill modes, so captions meant for stretching or tiling are laid out
@@ -637,10 +635,9 @@ namespace ImgEng
             // size.
             if (combineHow == CombineHow.FILL_REPEAT || combineHow == CombineHow.FILL_STRETCH)
             {
-                System.String label = text;
                 // Spaces are swapped for underscores only in the measuring pass, so the whole
                 // label measures as one word.
-                label = label.Replace(' ', '_');
+                string label = text.Replace(' ', '_');
 
                 ImageMagick.MagickReadSettings settings = new ImageMagick.MagickReadSettings
                 {
@@ -652,8 +649,8 @@ namespace ImgEng
                 try
                 {
                     ImageMagick.MagickImage tempCaptionImg = new ImageMagick.MagickImage(@"caption:" + label, settings);
-                    captionWidth = (int)tempCaptionImg.Width;
-                    captionHeight = (int)tempCaptionImg.Height;
+                    captionWidth = tempCaptionImg.Width;
+                    captionHeight = tempCaptionImg.Height;
                 }
                 catch (ImageMagick.MagickException ex)
                 {
@@ -698,8 +695,8 @@ namespace ImgEng
                     TextGravity = gravity,
                     BackgroundColor = ImageMagick.MagickColors.Transparent,
                     Depth = 32,
-                    Height = captionHeight != 0 ? (uint)captionHeight : crItem.Height,
-                    Width = captionWidth != 0 ? (uint)captionWidth : crItem.Width,
+                    Height = captionHeight != 0 ? captionHeight : crItem.Height,
+                    Width = captionWidth != 0 ? captionWidth : crItem.Width,
                 };
                 try
                 {
